@@ -10,6 +10,8 @@
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(FPSUncapper.FPSUncapperMod), "FPS Uncapper", "1.0.0", null)]
+
 namespace FPSUncapper;
 
 public class FPSUncapperMod : MelonMod
@@ -40,14 +42,14 @@ public class FPSUncapperMod : MelonMod
         _enabled       = c.CreateEntry("Enabled", true,  "Uncap Frame Rate",
             "Lift the game's frame-rate cap.");
         _targetFps     = c.CreateEntry("TargetFPS", 0, "Frame Rate Limit",
-            "Frames per second to aim for. 0 = no limit.", valueValidator: new MelonLoader.Preferences.ValueRange<int>(0, 1000));
+            "Frames per second to aim for. 0 = no limit.", validator: new MelonLoader.Preferences.ValueRange<int>(0, 1000));
         _matchMonitor  = c.CreateEntry("MatchMonitor", false, "Match Monitor Refresh Rate",
             "Cap the frame rate at your monitor's refresh rate (overrides Frame Rate Limit).");
         _forceVSyncOff = c.CreateEntry("ForceVSyncOff", true,  "Force VSync Off",
             "Keep VSync off even if the game's settings turn it on. Turn this off to use the game's own VSync setting.");
         _backgroundFps = c.CreateEntry("BackgroundFPS", 30, "Background Frame Rate",
             "Frame rate while the game window isn't focused, to save power. 0 = same as when focused.",
-            valueValidator: new MelonLoader.Preferences.ValueRange<int>(0, 240));
+            validator: new MelonLoader.Preferences.ValueRange<int>(0, 240));
         _showFps       = c.CreateEntry("ShowFPS", false, "Show FPS Counter",
             "Show a small frame-rate counter in the top-left corner.");
         _fpsKey        = c.CreateEntry("ToggleFPSKey", "F10", "FPS Counter Key",

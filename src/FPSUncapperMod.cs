@@ -138,7 +138,7 @@ public class FPSUncapperMod : MelonMod
     private static string RoundedText(float value)
     {
         // Math.Round rounds halves to even, so 60.5 shows as 60 and 61.5 as 62.
-        return ((int)System.Math.Round((double)value)).ToString();
+        return ((int)System.Math.Round(value)).ToString();
     }
 
     private void ReadKey()
